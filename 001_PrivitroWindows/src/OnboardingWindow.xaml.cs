@@ -42,7 +42,7 @@ public partial class OnboardingWindow : Window
         _characterPackStore.ApplyTo(PracticeMascot);
         _characterPackStore.ApplyTo(ReadyMascot);
         ReadyMascot.Mode = PrivitroMode.Awake;
-        SelectPracticeMode(PrivitroMode.Sleeping);
+        SelectPracticeMode(PrivitroMode.Sleepy);
         RefreshAccountState();
         ShowStep(0);
     }
@@ -140,7 +140,7 @@ public partial class OnboardingWindow : Window
         PracticeMascot.Mode = mode;
         switch (mode)
         {
-            case PrivitroMode.Sleeping:
+            case PrivitroMode.Sleepy:
                 PracticeModeTitle.Text = "Sleepy";
                 PracticeModeDetail.Text = "Windows follows its normal sleep settings.";
                 break;

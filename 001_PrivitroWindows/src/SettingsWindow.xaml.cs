@@ -165,7 +165,7 @@ public partial class SettingsWindow : Window
     {
         try
         {
-            await _accountLinkService.SelectCharacterAsync("com.awke.default");
+            await _accountLinkService.SelectCharacterAsync(Privitro.Core.CharacterPackArchiveInstaller.DefaultPackId);
         }
         catch (Exception exception)
         {

@@ -1,0 +1,8 @@
+namespace Privitro.Windows.Services;
+
+public enum CharacterPreset
+{
+    Original,
+    Ember,
+    Moss
+}

@@ -54,6 +54,13 @@ public partial class MainWindow : Window
 
     public void ShowFromTray()
     {
+        // After Quit the window is closed for good, yet Shutdown still closes an open onboarding
+        // guide, which calls this; showing a closed window would throw.
+        if (_allowClose)
+        {
+            return;
+        }
+
         Show();
 
         if (WindowState == WindowState.Minimized)

@@ -10,9 +10,9 @@ namespace Privitro.Core
             return new PowerPolicyOperationResult(true, 0, message);
         }
 
-        public static PowerPolicyOperationResult Failed(int exitCode, string message)
+        public static PowerPolicyOperationResult Failed(int errorCode, string message)
         {
-            return new PowerPolicyOperationResult(false, exitCode, message);
+            return new PowerPolicyOperationResult(false, errorCode, message);
         }
     }
 }

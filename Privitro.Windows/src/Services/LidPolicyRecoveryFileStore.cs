@@ -36,7 +36,7 @@ public sealed class LidPolicyRecoveryFileStore : ILidPolicyRecoveryStore
             // callers can stop before altering the lid settings.
             return record is null
                 ? PowerPolicyOperationResult.Failed(
-                    exitCode: 0,
+                    errorCode: 0,
                     "Privitro found an unreadable lid-setting recovery record. "
                     + "No power setting was changed.")
                 : PowerPolicyOperationResult.Completed(
@@ -48,7 +48,7 @@ public sealed class LidPolicyRecoveryFileStore : ILidPolicyRecoveryStore
             // Exceptions are written to diagnostics and turned into a failed result, so Load never
             // throws.
             return PowerPolicyOperationResult.Failed(
-                exitCode: 0,
+                errorCode: 0,
                 "Privitro could not read the saved lid-setting recovery record. "
                 + "No power setting was changed.");
         }
@@ -74,7 +74,7 @@ public sealed class LidPolicyRecoveryFileStore : ILidPolicyRecoveryStore
             // A failed save tells the caller not to change power settings, because there would be
             // nothing to restore them from.
             return PowerPolicyOperationResult.Failed(
-                exitCode: 0,
+                errorCode: 0,
                 "Privitro could not save the original lid settings, so no power setting was changed.");
         }
     }
@@ -103,7 +103,7 @@ public sealed class LidPolicyRecoveryFileStore : ILidPolicyRecoveryStore
             StartupDiagnostics.WriteException("lid-policy recovery clear", ex);
             // The message assumes Clear runs only after the original setting has been restored.
             return PowerPolicyOperationResult.Failed(
-                exitCode: 0,
+                errorCode: 0,
                 "The original setting was restored, but Privitro could not clear its recovery record.");
         }
     }

@@ -13,8 +13,8 @@ public sealed class CharacterPackStore
     /// <summary>
     /// 5 MB, checked against the file length on disk before the archive is read into memory.
     /// </summary>
-    private const long MaximumPackBytes = 5L * 1024 * 1024;
-    private const string RemoteDefaultId = "com.ralrilio.default";
+    private const long MaximumPackBytes = CharacterPackArchiveInstaller.MaximumArchiveBytes;
+    private const string RemoteDefaultId = CharacterPackArchiveInstaller.DefaultPackId;
 
     private readonly UserPreferencesService _preferences;
     private readonly string _packsDirectory;

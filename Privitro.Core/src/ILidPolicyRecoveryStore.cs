@@ -6,7 +6,7 @@ namespace Privitro.Core
     /// </summary>
     public interface ILidPolicyRecoveryStore
     {
-        PowerPolicyOperationResult Load(out LidPolicyRecoveryRecord record);
+        PowerPolicyOperationResult Load(out LidPolicyRecoveryRecord? record);
 
         PowerPolicyOperationResult Save(LidPolicyRecoveryRecord record);
 

@@ -137,7 +137,7 @@ namespace Privitro.Core
                     originalFailure.Message + " Windows also refused the automatic rollback. Privitro will retry the restoration next time it starts.");
         }
 
-        private PowerPolicyOperationResult RestoreRecord(LidPolicyRecoveryRecord record)
+        private PowerPolicyOperationResult RestoreRecord(LidPolicyRecoveryRecord? record)
         {
             if (record is null)
             {

@@ -160,7 +160,7 @@ public partial class OnboardingWindow : Window
         }
     }
 
-    private void AccountLinkService_StateChanged(object sender, AccountLinkStateChangedEventArgs e)
+    private void AccountLinkService_StateChanged(object? sender, AccountLinkStateChangedEventArgs e)
     {
         // StateChanged may be raised off the UI thread; marshal the refresh onto the Dispatcher
         // before touching controls.

@@ -60,8 +60,8 @@ namespace Privitro.Core
         }
 
         /// <summary>
-        /// Truncates: 90 minutes gives "1-hour"? No; 1.5 hours yields hours 1, so "one-hour"; 45
-        /// minutes yields "45-minute".
+        /// Truncates to whole minutes or hours: 90 minutes gives "one-hour" and 45 minutes gives
+        /// "45-minute".
         /// </summary>
         private static string FormatDuration(TimeSpan duration)
         {

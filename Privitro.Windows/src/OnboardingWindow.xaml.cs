@@ -128,7 +128,7 @@ public partial class OnboardingWindow : Window
                     3 => (Brush)FindResource("MintBrush"),
                     _ => (Brush)FindResource("CoralBrush")
                 })
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x4D, 0x45, 0x4F));
+                : new SolidColorBrush(Color.FromRgb(0x4D, 0x45, 0x4F));
         }
 
         NextButton.Focus();
